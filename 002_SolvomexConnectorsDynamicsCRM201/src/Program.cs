@@ -1,5 +1,8 @@
 using System.ServiceProcess;
 
+// log4net reads its settings from the host's config file when the first logger is made.
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Solvomex.Connectors.Dynamics.CRM2015.Host
 {
     static class Program

@@ -103,12 +103,12 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Authentication
         }
 
         /// <summary>
-        /// The discovery address and user name start non-empty. A request must still supply the
-        /// organization, password and auth type before any getter works.
+        /// The discovery address starts non-empty. A request must still supply the organization,
+        /// user name, password and auth type before any getter works.
         /// </summary>
         private string _discoveryServiceAddress = "https://disco.crm.dynamics.com/XRMServices/2011/Discovery.svc";
         private string _organizationUniqueName = "";
-        private string _userName = "s";
+        private string _userName = "";
         private string _password = "";
         private string _domain = "";
     }

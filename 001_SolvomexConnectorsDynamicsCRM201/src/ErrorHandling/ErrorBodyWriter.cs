@@ -40,8 +40,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.ErrorHandling
             var operation = ParseOperationName();
             string responseRootElementName = GetRootResponseElementName(operation);
 
-            // Every Operations value except RefreshCache maps to a root name. For RefreshCache the
-            // body is left empty.
+            // Every Operations value maps to a root name; without one the body is left empty.
             if (string.IsNullOrWhiteSpace(responseRootElementName))
                 return;
 
@@ -88,6 +87,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.ErrorHandling
                     break;
                 case Operations.SpecificMetadata:
                 case Operations.CompleteMetadata:
+                case Operations.BasicEntityDetails:
+                case Operations.RefreshCache:
                     responseRootElementName = "metadataResponses";
                     break;
                 case Operations.SavedQuery:
@@ -95,9 +96,6 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.ErrorHandling
                     break;
                 case Operations.Upsert:
                     responseRootElementName = "upsertResponses";
-                    break;
-                case Operations.BasicEntityDetails:
-                    responseRootElementName = "updateResponses";
                     break;
             }
 

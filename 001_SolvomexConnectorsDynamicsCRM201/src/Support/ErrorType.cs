@@ -6,7 +6,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
     /// </summary>
     public enum ErrorType
     {
-        PrimaryKeyRequired,
+        NoPrimaryAttribute,
         InvalidId,
         NoAttributesToUpdate,
         NoUpsertKeyFound

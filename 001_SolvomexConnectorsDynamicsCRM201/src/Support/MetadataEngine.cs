@@ -417,9 +417,9 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 
         public XElement GetMetadataViaBulkAPI(EntityFilters filters)
 	    {
-            // Any filter value other than All selects the SpecificMetadata operation with no
-            // entity list. Either way, the entities are read from the first response only.
-            Operations operation = filters == EntityFilters.All ? Operations.CompleteMetadata : Operations.SpecificMetadata;
+            // Any filter value other than All selects the BasicEntityDetails batch, which retrieves
+            // entity information only. Either way, the entities are read from the first response.
+            Operations operation = filters == EntityFilters.All ? Operations.CompleteMetadata : Operations.BasicEntityDetails;
             var executeMultiple = new ExecuteMultiple();
 
             ExecuteMultipleResponse response = executeMultiple.Run(null, operation);
@@ -682,9 +682,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 				currentEntity.IsAvailableOffline.ToString());
 			metadataWriter.WriteElementString("IsChildEntity",
 				currentEntity.IsChildEntity.ToString());
-			// This element holds the managed property's logical name rather than its value.
 			metadataWriter.WriteElementString("IsConnectionsEnabled",
-				currentEntity.IsConnectionsEnabled.ManagedPropertyLogicalName);
+				currentEntity.IsConnectionsEnabled.Value.ToString(CultureInfo.InvariantCulture));
 			metadataWriter.WriteElementString("IsCustomEntity",
 				currentEntity.IsCustomEntity.Value.ToString(CultureInfo.InvariantCulture));
 			metadataWriter.WriteElementString("IsCustomizable",

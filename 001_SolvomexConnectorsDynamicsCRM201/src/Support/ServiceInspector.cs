@@ -1,6 +1,7 @@
 using System;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Xml;
 using System.IO;
@@ -9,9 +10,10 @@ using System.Reflection;
 namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 {
 	/// <summary>
-	/// WCF Client Inspector is used to intercept the request and reply messages
+	/// WCF Client Inspector is used to intercept the request and reply messages. As an endpoint
+	/// behavior it attaches itself to the client endpoint it is added to.
 	/// </summary>
-	public class ServiceInspector : IClientMessageInspector
+	public class ServiceInspector : IClientMessageInspector, IEndpointBehavior
 	{
 	
 		/// <summary>
@@ -71,6 +73,17 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 			// No correlation state is needed by AfterReceiveReply.
 			return null;
 		}
+
+		public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+		{
+			clientRuntime.MessageInspectors.Add(this);
+		}
+
+		public void AddBindingParameters(ServiceEndpoint endpoint, System.ServiceModel.Channels.BindingParameterCollection bindingParameters) {}
+
+		public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher) {}
+
+		public void Validate(ServiceEndpoint endpoint) {}
 	}
 
 	/// <summary>

@@ -72,6 +72,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service.Contract
         [FaultContract(typeof(FaultException))]
         UpsertResponseCollection Upsert(Request request);
 
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/RefreshCache", RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
         [FaultContract(typeof(FaultException))]
         MetadataResponseCollection RefreshCache(Request request);
