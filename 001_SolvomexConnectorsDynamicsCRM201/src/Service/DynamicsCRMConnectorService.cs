@@ -440,7 +440,14 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
                     var attribute = metadata.Attributes.FirstOrDefault(a => a.LogicalName == element.Name.LocalName);
                     if (attribute == null)
                         throw new Exception(string.Format(Messages.Instance.AttributeNotFoundError, metadata.LogicalName, element.Name.LocalName));
-                    entity[attribute.LogicalName] = ToValue(element, attribute);
+                    try
+                    {
+                        entity[attribute.LogicalName] = ToValue(element, attribute);
+                    }
+                    catch (Exception exception) when (exception is FormatException || exception is OverflowException)
+                    {
+                        throw new Exception(string.Format(Messages.Instance.InvalidValueError, metadata.LogicalName, element.Name.LocalName, element.Value));
+                    }
                 }
                 return entity;
             }

@@ -11,7 +11,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
     /// <summary>
     /// Finds the organization through the discovery service and hands out proxies to its
     /// Organization service. The discovered service is kept while the discovery address,
-    /// organization and HTTP proxy of the requests stay the same.
+    /// organization and HTTP proxy of the requests stay the same. ServiceInspector is attached
+    /// to both services' endpoints, which every proxy of them shares.
     /// </summary>
     public class CRMFacade : LogBase
     {
@@ -28,16 +29,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         }
 
         /// <summary>
-        /// A new proxy at each read, with ServiceInspector attached; the caller disposes it.
+        /// A new proxy at each read; the caller disposes it.
         /// </summary>
         public OrganizationServiceProxy OrganizationServiceProxy
         {
-            get
-            {
-                var serviceProxy = new ProxyCreator<IOrganizationService, OrganizationServiceProxy>().GetProxy(_organizationManagement, _organizationCredentials);
-                serviceProxy.ServiceConfiguration.CurrentServiceEndpoint.Behaviors.Add(new ServiceInspector());
-                return serviceProxy;
-            }
+            get { return new ProxyCreator<IOrganizationService, OrganizationServiceProxy>().GetProxy(_organizationManagement, _organizationCredentials); }
         }
 
         public void Init(AuthInfo authInfo, ProxyConnectionInfo proxyConnectionInfo)
@@ -55,10 +51,10 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 if (connectionKey != _connectionKey)
                 {
                     var discoveryManagement = ServiceConfigurationFactory.CreateManagement<IDiscoveryService>(new Uri(authInfo.DiscoveryServiceAddress));
+                    discoveryManagement.CurrentServiceEndpoint.Behaviors.Add(new ServiceInspector());
                     OrganizationDetail organization;
                     using (var discoveryProxy = new ProxyCreator<IDiscoveryService, DiscoveryServiceProxy>().GetProxy(discoveryManagement, GetCredentials(discoveryManagement.AuthenticationType, authInfo)))
                     {
-                        discoveryProxy.ServiceConfiguration.CurrentServiceEndpoint.Behaviors.Add(new ServiceInspector());
                         var response = (RetrieveOrganizationsResponse)discoveryProxy.Execute(new RetrieveOrganizationsRequest());
                         organization = response.Details.FirstOrDefault(d => string.Equals(d.UniqueName, authInfo.OrganizationUniqueName, StringComparison.OrdinalIgnoreCase));
                     }
@@ -66,6 +62,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                         throw new Exception(string.Format(Messages.Instance.OrganizationNotFoundError, authInfo.OrganizationUniqueName));
 
                     _organizationManagement = ServiceConfigurationFactory.CreateManagement<IOrganizationService>(new Uri(organization.Endpoints[EndpointType.OrganizationService]));
+                    _organizationManagement.CurrentServiceEndpoint.Behaviors.Add(new ServiceInspector());
                     _connectionKey = connectionKey;
                     Log.Info("Organization service found at " + organization.Endpoints[EndpointType.OrganizationService]);
                 }

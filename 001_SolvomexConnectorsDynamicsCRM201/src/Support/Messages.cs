@@ -29,6 +29,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         public readonly string MetadatasNotFoundError = "Metadata not found for the entities: ";
         /// <summary>{0} is the entity name, {1} the attribute name.</summary>
         public readonly string AttributeNotFoundError = "The entity {0} has no attribute {1}.";
+        /// <summary>{0} is the entity name, {1} the attribute name, {2} the value.</summary>
+        public readonly string InvalidValueError = "The value '{2}' is not valid for the attribute {1} of the entity {0}.";
         /// <summary>{0} is the organization unique name.</summary>
         public readonly string OrganizationNotFoundError = "The organization {0} was not found by the discovery service.";
         /// <summary>{0} is the attempt.</summary>
