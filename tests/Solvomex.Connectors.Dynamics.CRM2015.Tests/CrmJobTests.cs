@@ -39,7 +39,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
             Assert.Contains("The organization NOSUCHORG was not found", reply.Field("message"));
 
             reply = _stack.Host.Post("TestConnection", Stack.Request("http://127.0.0.1:15599/XRMServices/2011/Discovery.svc", ""), HttpStatusCode.BadRequest);
-            Assert.Equal("false", reply.Field("success"));
+            Assert.Contains("http://127.0.0.1:15599/XRMServices/2011/Discovery.svc", reply.Field("message"));
         }
 
         [Theory]
