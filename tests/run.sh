@@ -4,10 +4,10 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Solvomex.Connectors.Dynamics.CRM2015.slnx -nologo -v q
-export MONO_IOMAP=all
 tests=tests/Solvomex.Connectors.Dynamics.CRM2015.Tests/bin/Debug/net48
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 status=0
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
+mono "${packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
     $tests/Solvomex.Connectors.Dynamics.CRM2015.Tests.dll -noshadow -xml $tests/results.xml "$@" || status=$?
 # The plain closing line: N passed, N failed.
 python3 - "$tests/results.xml" <<'PY' || true
