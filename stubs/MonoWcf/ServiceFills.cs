@@ -1,7 +1,7 @@
 // Stand-in for .NET Framework's ServiceHostBase.AddDefaultEndpoints(), which Mono 6.8's
 // System.ServiceModel lacks. Used only by this machine's start command and tests, never by the
 // product's own code: the patched copy of System.ServiceModel.dll that MonoWcf.Patcher writes
-// (bin/.../patched/, first on MONO_PATH) gets a public ServiceHostBase.AddDefaultEndpoints() whose
+// (bin/.../monopath/, first on MONO_PATH) gets a public ServiceHostBase.AddDefaultEndpoints() whose
 // body calls ServiceFills.AddDefaultEndpoints(this). The host calls it before Open and before any
 // CRM call, so it is also where every run-time patch of stubs/MonoWcf is applied, once per process.
 using System;
