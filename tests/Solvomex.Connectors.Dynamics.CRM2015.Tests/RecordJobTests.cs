@@ -81,6 +81,17 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
+        public void ARecordThatFailsConversionLeavesNoRecordedErrorForTheNext(bool executeMultiple)
+        {
+            var missing = Guid.NewGuid().ToString();
+            var updated = _stack.Post("Update", "<account><name>x</name><nosuchattribute>1</nosuchattribute></account><account><accountid>" + missing + "</accountid><name>y</name></account>", executeMultiple).Elements("updateResponse").ToList();
+            Assert.Equal("The entity account has no attribute nosuchattribute.", updated[0].Field("message"));
+            Assert.Contains(missing + " Does Not Exist", updated[1].Field("message"));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
         public void RetrieveFollowsEveryPageOfEachFetch(bool executeMultiple)
         {
             var name = "Paged " + Guid.NewGuid();

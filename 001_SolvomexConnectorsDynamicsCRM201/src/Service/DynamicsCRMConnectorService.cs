@@ -413,6 +413,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
                     catch (Exception exception)
                     {
                         _failures[i] = exception;
+                        Errors.Remove(Entities.Count);
                     }
                 }
             }
