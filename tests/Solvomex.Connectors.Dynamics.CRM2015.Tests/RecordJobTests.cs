@@ -92,6 +92,28 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
+        public void UpdateAndUpsertSetTheStateAfterwards(bool executeMultiple)
+        {
+            var key = Guid.NewGuid().ToString("N").Substring(0, 12);
+            const string state = "<statecode>1</statecode><statuscode>2</statuscode>";
+            var id = _stack.Post("Create", "<account><name>" + key + "</name></account>", executeMultiple).Element("createResponse").Field("id");
+            Assert.Equal("true", _stack.Post("Update", "<account><accountid>" + id + "</accountid>" + state + "</account>", executeMultiple).Element("updateResponse").Field("success"));
+            var upsert = "<account><accountnumber key=\"true\">" + key + "</accountnumber><name>" + key + "</name>{0}</account>";
+            Assert.Equal("true", _stack.Post("Upsert", string.Format(upsert, state), executeMultiple).Element("upsertResponse").Field("created"));
+            var states = AccountsNamed(key).Replace("<filter>", "<attribute name=\"statecode\"/><attribute name=\"statuscode\"/><filter>");
+            Assert.Equal(new[] { "1 2", "1 2" }, Fetch(states, executeMultiple).Select(r => r.Element("statecode").Value + " " + r.Element("statuscode").Value));
+
+            var upserted = _stack.Post("Upsert", string.Format(upsert, "<statecode>0</statecode><statuscode>1</statuscode>"), executeMultiple).Element("upsertResponse");
+            Assert.Equal("false", upserted.Field("created"));
+            Assert.Equal("0", Fetch(states, executeMultiple).Single(r => r.Element("accountid").Value.Contains(upserted.Field("id").ToUpperInvariant())).Element("statecode").Value);
+            // A state that CRM refuses is answered on its record.
+            var refused = _stack.Post("Update", "<account><accountid>" + id + "</accountid><statecode>5</statecode></account>", executeMultiple).Element("updateResponse");
+            Assert.Equal("false", refused.Field("success"));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
         public void RetrieveFollowsEveryPageOfEachFetch(bool executeMultiple)
         {
             var name = "Paged " + Guid.NewGuid();

@@ -59,7 +59,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
             {
                 var batch = new Batch(this, request, Operations.Update);
                 var responses = batch.Send(batch.Entities.ConvertAll(e => (OrganizationRequest)new UpdateRequest { Target = e }));
-                return new UpdateResponseCollection { Success = true, Responses = batch.Collect(responses, i => new UpdateResponse(i, batch.Errors), e => new UpdateResponse(e)) };
+                return new UpdateResponseCollection { Success = true, Responses = batch.SetStates(responses, batch.Collect(responses, i => new UpdateResponse(i, batch.Errors), e => new UpdateResponse(e))) };
             });
         }
 
@@ -178,39 +178,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
             return request.Body == null ? new List<XElement>() : request.Body.Elements().ToList();
         }
 
-        /// <summary>
-        /// A statecode in a record is not valid for create: it is taken out and set afterwards,
-        /// with its statuscode, by SetState requests.
-        /// </summary>
         private CreateResponse[] CreateRecords(Request request)
         {
             var batch = new Batch(this, request, Operations.Create);
-            var states = batch.Entities.ConvertAll(e =>
-            {
-                if (!e.Contains("statecode"))
-                    return null;
-                var setState = new SetStateRequest { State = (OptionSetValue)e["statecode"], Status = e.Contains("statuscode") ? (OptionSetValue)e["statuscode"] : new OptionSetValue(-1) };
-                e.Attributes.Remove("statecode");
-                e.Attributes.Remove("statuscode");
-                return setState;
-            });
             var items = batch.Send(batch.Entities.ConvertAll(e => (OrganizationRequest)new CreateRequest { Target = e }));
-            var responses = batch.Collect(items, i => new CreateResponse(i), e => new CreateResponse(e));
-
-            var created = items.Where(i => i.Fault == null && states[i.RequestIndex] != null).ToList();
-            created.ForEach(i => states[i.RequestIndex].EntityMoniker = new EntityReference(batch.Entities[i.RequestIndex].LogicalName, (Guid)i.Response["id"]));
-            if (created.Count > 0)
-            {
-                new ExecuteMultiple().RunOrganizationRequests(created.ConvertAll(i => (object)states[i.RequestIndex])).Responses
-                    .Where(s => s.Fault != null).ToList()
-                    .ForEach(s =>
-                    {
-                        var response = responses[batch.Positions[created[s.RequestIndex].RequestIndex]];
-                        response.Success = false;
-                        response.Message = s.Fault.Message;
-                    });
-            }
-            return responses;
+            return batch.SetStates(items, batch.Collect(items, i => new CreateResponse(i), e => new CreateResponse(e)));
         }
 
         /// <summary>
@@ -269,10 +241,10 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
             written.ForEach(i => i.RequestIndex = writes[i.RequestIndex]);
             items.AddRange(written);
 
-            return batch.Collect(items, i => batch.Entities[i.RequestIndex].Id == Guid.Empty || batch.Errors.ContainsKey(i.RequestIndex)
+            return batch.SetStates(items, batch.Collect(items, i => batch.Entities[i.RequestIndex].Id == Guid.Empty || batch.Errors.ContainsKey(i.RequestIndex)
                 ? new UpsertResponse(i, batch.Errors)
                 : new UpsertResponse(i, batch.Errors, batch.Entities[i.RequestIndex].Id),
-                e => new UpsertResponse { Success = false, Message = e.Message });
+                e => new UpsertResponse { Success = false, Message = e.Message }));
         }
 
         private MetadataResponseCollection EntitiesMetadata(Request request, bool refreshFlag)
@@ -390,6 +362,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
             public List<int> Positions { get; private set; }
             /// <summary>Errors found before sending, by entity index.</summary>
             public IDictionary<int, ErrorRecord> Errors { get; private set; }
+            /// <summary>The SetState request of each entity whose record sets a statecode, else null.</summary>
+            public List<SetStateRequest> States { get; private set; }
 
             public Batch(DynamicsCRMConnectorService service, Request request, Operations operation)
             {
@@ -416,6 +390,44 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
                         Errors.Remove(Entities.Count);
                     }
                 }
+                States = Entities.ConvertAll(TakeState);
+            }
+
+            /// <summary>
+            /// A statecode is not valid for create or update: it is taken out of the entity and
+            /// set afterwards, with its statuscode, by a SetState request.
+            /// </summary>
+            private static SetStateRequest TakeState(Entity e)
+            {
+                if (!e.Contains("statecode"))
+                    return null;
+                var setState = new SetStateRequest { State = (OptionSetValue)e["statecode"], Status = e.Contains("statuscode") ? (OptionSetValue)e["statuscode"] : new OptionSetValue(-1) };
+                e.Attributes.Remove("statecode");
+                e.Attributes.Remove("statuscode");
+                return setState;
+            }
+
+            /// <summary>
+            /// Sends the SetState requests of the records written without a fault, by their id or
+            /// the new one. A record whose state is refused is answered with that fault.
+            /// </summary>
+            public T[] SetStates<T>(List<ExecuteMultipleResponseItem> items, T[] responses) where T : Response
+            {
+                var written = items.Where(i => i.Fault == null && States[i.RequestIndex] != null).ToList();
+                written.ForEach(i => States[i.RequestIndex].EntityMoniker = new EntityReference(Entities[i.RequestIndex].LogicalName,
+                    Entities[i.RequestIndex].Id != Guid.Empty ? Entities[i.RequestIndex].Id : (Guid)i.Response["id"]));
+                if (written.Count > 0)
+                {
+                    new ExecuteMultiple().RunOrganizationRequests(written.ConvertAll(i => (object)States[i.RequestIndex])).Responses
+                        .Where(s => s.Fault != null).ToList()
+                        .ForEach(s =>
+                        {
+                            var response = responses[Positions[written[s.RequestIndex].RequestIndex]];
+                            response.Success = false;
+                            response.Message = s.Fault.Message;
+                        });
+                }
+                return responses;
             }
 
             /// <summary>
