@@ -28,7 +28,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         public void TestConnectionFindsTheOrganizationAndSignsIn(bool executeMultiple)
         {
             var reply = _stack.Post("TestConnection", "", executeMultiple);
-            Assert.Equal("response", reply.Name.LocalName);
+            Assert.Equal("Response", reply.Name.LocalName);
             Assert.Equal("true", reply.Field("success"));
         }
 

@@ -5,11 +5,9 @@ using System.Xml.Serialization;
 namespace Solvomex.Connectors.Dynamics.CRM2015.Responses
 {
     /// <summary>
-    /// Base outcome shared by every single-operation result; Success defaults to false. As a
-    /// reply of its own (TestConnection) its root is "response", as in its fault body.
+    /// Base outcome shared by every single-operation result; Success defaults to false.
     /// </summary>
     [DataContract]
-    [XmlRoot("response")]
     public class Response
     {
         #region Properties
