@@ -1,6 +1,6 @@
 // Stand-in for a Dynamics CRM 2015 server: hosts the Discovery and Organization services on
 // 127.0.0.1 with the binding, authentication policy and WS-Transfer metadata answer the CRM SDK's
-// client expects (see shared/MONO-WCF.md, "The CRM server stand-in"). Not Microsoft's server code.
+// client expects: SOAP 1.2 over HTTP, and the WSDL answered to a WS-Transfer Get. Not Microsoft's server code.
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,7 +1,7 @@
 // Stand-in: fills, at run time, what Mono 6.8's WCF client lacks compared with .NET Framework's,
 // so that the CRM SDK's client (ServiceConfigurationFactory, DiscoveryServiceProxy,
 // OrganizationServiceProxy) can run under mono. Applied only by this machine's start command and
-// tests, never by the product's own code. See shared/MONO-WCF.md, "The client side".
+// tests, never by the product's own code. Each patch below says which gap it fills.
 using System;
 using System.Collections.Generic;
 using System.Linq;

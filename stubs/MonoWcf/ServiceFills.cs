@@ -26,7 +26,7 @@ namespace MonoWcf
             {
                 if (applied) return;
                 ServerPatches.Apply();
-                // The CRM SDK client's fills (shared/MONO-WCF.md), written in ClientPatches.cs.
+                // The CRM SDK client's fills, written in ClientPatches.cs.
                 ClientPatches.Apply();
                 applied = true;
             }
