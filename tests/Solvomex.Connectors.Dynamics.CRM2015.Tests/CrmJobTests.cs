@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -107,9 +108,17 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         [InlineData(false)]
         public void RefreshCacheReloadsTheNamedEntitiesOrAll(bool executeMultiple)
         {
-            var named = _stack.Post("RefreshCache", "<contact/>", executeMultiple).Descendants("Entity").ToList();
-            Assert.Equal("contact", named.Single().Element("EntityLogicalName").Value);
-            Assert.Equal(5, _stack.Post("RefreshCache", "", executeMultiple).Descendants("Entity").Count());
+            _stack.Post("SpecificMetadata", "<contact/>", executeMultiple);
+            XElement reply = null;
+            var sent = CrmRequestsDuring(() => reply = _stack.Post("RefreshCache", "<contact/>", executeMultiple));
+            Assert.Equal("contact", reply.Descendants("Entity").Single().Element("EntityLogicalName").Value);
+            Assert.Contains(sent, r => r.Contains("RetrieveEntity"));
+            // A read of the same entity comes from the cache.
+            Assert.Empty(CrmRequestsDuring(() => _stack.Post("SpecificMetadata", "<contact/>", executeMultiple)));
+
+            sent = CrmRequestsDuring(() => reply = _stack.Post("RefreshCache", "", executeMultiple));
+            Assert.Equal(5, reply.Descendants("Entity").Count());
+            Assert.Contains(sent, r => r.Contains("RetrieveAllEntities"));
         }
 
         [Fact]
@@ -157,6 +166,15 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
             var written = files("requestLog").OrderBy(f => f).Skip(requests).ToList();
             Assert.Contains(written, f => File.ReadAllText(f).Contains("WhoAmI"));
             Assert.True(files("replyLog").Length > replies);
+        }
+
+        /// <summary>The CRM requests that ServiceInspector wrote while the action ran.</summary>
+        private List<string> CrmRequestsDuring(Action action)
+        {
+            Func<string[]> files = () => Directory.GetFiles(_stack.Host.Dir, "requestLog*.xml");
+            var before = files();
+            action();
+            return files().Except(before).Select(File.ReadAllText).ToList();
         }
     }
 }

@@ -154,7 +154,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
             Assert.Equal(2, responses.Count);
             Assert.All(responses[0].Elements("fetch"), f => Assert.Equal("account", f.Element("entity").Attribute("name").Value));
             Assert.All(responses[1].Elements("fetch"), f => Assert.Equal("contact", f.Element("entity").Attribute("name").Value));
-            Assert.NotEmpty(responses[0].Elements("fetch"));
+            Assert.All(responses, r => Assert.NotEmpty(r.Elements("fetch")));
 
             var fault = _stack.Post("SavedQuery", "<account/><nosuchentity/>", executeMultiple, HttpStatusCode.BadRequest);
             Assert.Equal("savedQueryResponses", fault.Name.LocalName);
