@@ -160,12 +160,10 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         [Fact]
         public void EachCrmRequestAndReplyIsWrittenToAFile()
         {
-            Func<string, string[]> files = prefix => Directory.GetFiles(_stack.Host.Dir, prefix + "*.xml");
-            int requests = files("requestLog").Length, replies = files("replyLog").Length;
-            _stack.Post("TestConnection", "", false);
-            var written = files("requestLog").OrderBy(f => f).Skip(requests).ToList();
-            Assert.Contains(written, f => File.ReadAllText(f).Contains("WhoAmI"));
-            Assert.True(files("replyLog").Length > replies);
+            Func<int> replies = () => Directory.GetFiles(_stack.Host.Dir, "replyLog*.xml").Length;
+            var before = replies();
+            Assert.Contains(CrmRequestsDuring(() => _stack.Post("TestConnection", "", false)), r => r.Contains("WhoAmI"));
+            Assert.True(replies() > before);
         }
 
         /// <summary>The CRM requests that ServiceInspector wrote while the action ran.</summary>
