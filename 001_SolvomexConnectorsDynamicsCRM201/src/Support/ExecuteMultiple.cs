@@ -354,7 +354,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 
                 XDocument fetchXmlResult = AddResponse(ref staticmultipleResponses, ref requestIndices, multipleResponses, response);
                 // Faulted items give a null result and are treated as finished, just like fetches
-                // with no more records.
+                // with no more records; AddResponse has kept their fault.
                 if (fetchXmlResult != null && fetchXmlResult.Root.Attribute("morerecords").Value == "1")
                 {
                     isFetchCompleted = AddRequest(multipleRequests, page, isFetchCompleted, requests, requestIndices, multipleResponses, response, fetchXmlResult);
@@ -397,6 +397,12 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     XDocument prevPageFetchXml = XDocument.Load(new StringReader(staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"].ToString()));
                     prevPageFetchXml.Root.Add(fetchXmlResult.Root.Elements());
                     staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"] = prevPageFetchXml.ToString();
+                }
+                else if (response.Fault != null)
+                {
+                    // A later page that faults gives its fault to the stored item, so the earlier
+                    // pages are not shown as the whole result.
+                    staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Fault = response.Fault;
                 }
 
                 return fetchXmlResult;
