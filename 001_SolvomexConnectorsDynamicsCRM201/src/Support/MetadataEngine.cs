@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -27,8 +28,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 	/// </summary>
 	public class MetadataEngine: LogBase
 	{
-		private OrganizationServiceProxy _serviceProxy;
-		private readonly IDictionary<string, EntityMetadata> metadataCache = new Dictionary<string, EntityMetadata>();
+		private readonly IDictionary<string, EntityMetadata> metadataCache = new ConcurrentDictionary<string, EntityMetadata>();
 		private bool initialized;
 		private readonly object syncRoot = new object();
 		public static readonly MetadataEngine Instance;
@@ -60,7 +60,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                         // This is checked again under the lock so that threads which queued up
                         // behind a fetch for the same name do not repeat it.
                         if (!metadataCache.ContainsKey(entityName) || metadataCache[entityName].Attributes == null)
-                            using (_serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
+                            using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
                             {
                                 _serviceProxy.EnableProxyTypes();
                                 RetrieveEntityRequest request = new RetrieveEntityRequest
@@ -110,7 +110,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                         // syncRoot skips the fetch when the entities were already loaded.
                         if (needRefreshEntities.ToList().Count == 0 ||
                             needRefreshEntities.ToList().Count != entityNames.Count)
-                            using (_serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
+                            using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
                             {
                                 _serviceProxy.EnableProxyTypes();
                                 // All binding and proxy timeouts are set to TimeSpan.MaxValue so
@@ -181,7 +181,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 
         public XElement GetMetadata(EntityFilters filters)
         {
-            using (_serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
+            using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
             {
                 _serviceProxy.EnableProxyTypes();
 
@@ -260,7 +260,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 	        if (!initialized)
 	            throw new Exception(Messages.Instance.NotInitialized);
 
-            using (_serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
+            using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
             {
                 _serviceProxy.EnableProxyTypes();
                 RetrieveEntityRequest request = new RetrieveEntityRequest
@@ -318,7 +318,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 
         public XElement RefreshCompleteMetadata(EntityFilters filters)
         {
-            using (_serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
+            using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
             {
                 _serviceProxy.EnableProxyTypes();
 
