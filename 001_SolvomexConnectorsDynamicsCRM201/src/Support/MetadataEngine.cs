@@ -245,8 +245,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 metadataWriter.WriteEndDocument();
                 metadataWriter.Close();
             }
-            // SortXMLString requires an Attributes element under the root. With filters that leave
-            // out attributes, Root.Element("Attributes") is null and the call throws.
+            // SortXMLString leaves the document as it is when the filters leave out attributes.
             XDocument document = XDocument.Load(new StringReader(SortXMLString(sb.ToString())));
             return document.Root;
         }
@@ -407,9 +406,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
             }
             currentEntities.ToList().ForEach(e =>
             {
-                // Each entity is rendered with EntityFilters.All, so the filters argument of this
-                // overload has no effect on the output.
-                results[e.Key] = ConvertToXml(e.Value, EntityFilters.All);
+                results[e.Key] = ConvertToXml(e.Value, filters);
             });
 
             return results;
@@ -866,6 +863,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 	    private string SortXMLString(string xmlString)
         {
             XDocument doc = XDocument.Load(new StringReader(xmlString));
+            if (doc.Root.Element("Attributes") == null)
+                return doc.ToString();
             // Attributes are sorted by logical name with the default comparer, which is
             // culture-sensitive. This throws if any Attribute element lacks a LogicalName.
             IEnumerable<XElement> sortedAttributes = doc.Root.Element("Attributes").Elements("Attribute").OrderBy(x => x.Element("LogicalName").Value).Select(e =>
