@@ -618,9 +618,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 			// The injected attribute copies the required level of the connection's description
 			// attribute.
 			attributeType.GetProperty("RequiredLevel").SetValue(injectedAttribute, descriptionAttribute.RequiredLevel);
-			// The injected attribute is marked as both primary id and primary name, so consumers
-			// see more than one primary attribute on connection.
-			attributeType.GetProperty("IsPrimaryId").SetValue(injectedAttribute, true);
+			// The injected attribute is marked as primary name, not as primary id.
+			attributeType.GetProperty("IsPrimaryId").SetValue(injectedAttribute, false);
 			attributeType.GetProperty("IsPrimaryName").SetValue(injectedAttribute, true);
 			attributeType.GetProperty("IsValidForAdvancedFind").SetValue(injectedAttribute,
 				new BooleanManagedProperty { Value = false });
