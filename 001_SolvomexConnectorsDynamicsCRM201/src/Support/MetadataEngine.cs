@@ -97,7 +97,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 			    // cached, so one missing entity causes every requested entity to be fetched again.
 			    var needRefreshEntities = entityNames.Where(
 			        item => metadataCache.Any(
-			            m => m.Key.Equals(item, StringComparison.InvariantCultureIgnoreCase) && m.Value.Attributes != null));
+			            m => m.Key.Equals(item) && m.Value.Attributes != null));
 
                 // The Where query is lazy, so each ToList call re-scans the cache. The second scan
                 // inside the lock sees entries stored by another thread that held the lock first.
@@ -167,9 +167,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                             }
                     }
                 }
-                // Entries are matched by exact key, while the refresh test above ignores case. A
-                // requested name whose casing differs from the cached logical name is left out of
-                // the result.
+                // Entries are matched by exact key, as in the refresh test above, so a name spelled
+                // otherwise than the cached logical name is fetched under its own spelling.
                 entityNames.GroupJoin(metadataCache, (item => item), (cachedItem => cachedItem.Key),
                         ((item, parts) => new {item, parts}))
                         .SelectMany(a => a.parts.ToList(), (a, part) => part)
