@@ -8,7 +8,6 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
-using Microsoft.Xrm.Sdk.Query;
 using Solvomex.Connectors.Dynamics.CRM2015.Responses;
 using Solvomex.Connectors.Dynamics.CRM2015.Service.Contract;
 using Solvomex.Connectors.Dynamics.CRM2015.Support;
@@ -211,15 +210,13 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
                 lookups.Add(i);
             }
 
+            var executeMultiple = new ExecuteMultiple();
+            executeMultiple.Init(fetches, Operations.Upsert);
             List<ExecuteMultipleResponseItem> found;
             if (request.ExecuteMultiple)
-            {
-                var executeMultiple = new ExecuteMultiple();
-                executeMultiple.Init(fetches, Operations.Upsert);
                 found = fetches.Count == 0 ? new List<ExecuteMultipleResponseItem>() : executeMultiple.Run(null, Operations.Upsert).Responses.ToList();
-            }
             else
-                found = ExecuteEach(fetches.Count, (serviceProxy, i) => Send(serviceProxy, new RetrieveMultipleRequest { Query = new FetchExpression(fetches[i].ToString()) }));
+                found = ExecuteEach(fetches.Count, (serviceProxy, i) => Send(serviceProxy, executeMultiple.FetchXmlRequests[i]));
 
             // Every item is given the index of its entity, so that the recorded errors match.
             var items = batch.Errors.Keys.Select(i => new ExecuteMultipleResponseItem { RequestIndex = i, Fault = new OrganizationServiceFault() }).ToList();
