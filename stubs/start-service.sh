@@ -23,7 +23,7 @@ set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 configuration="${CONFIGURATION:-Debug}"
 exe=Solvomex.Connectors.Dynamics.CRM2015.Host.exe
-host_dir="${HOST_DIR:-$root/002_SolvomexConnectorsDynamicsCRM201/bin/$configuration/net48}"
+host_dir="${HOST_DIR:-$root/Solvomex.Connectors.Dynamics.CRM2015.Host/bin/$configuration/net48}"
 monopath="$root/stubs/MonoWcf/bin/$configuration/net48/monopath"
 lock_file="${LOCK_FILE:-/tmp/$exe.lock}"
 

@@ -87,7 +87,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Tests
         {
             Port = port;
             Dir = Path.Combine(Path.GetTempPath(), "connector-" + port + "-" + Guid.NewGuid().ToString("N"));
-            var build = Path.Combine(CrmServer.Root, "002_SolvomexConnectorsDynamicsCRM201/bin/Debug/net48");
+            var build = Path.Combine(CrmServer.Root, "Solvomex.Connectors.Dynamics.CRM2015.Host/bin/Debug/net48");
             Directory.CreateDirectory(Dir);
             foreach (var file in Directory.GetFiles(build))
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
