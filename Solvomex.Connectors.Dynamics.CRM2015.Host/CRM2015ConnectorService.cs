@@ -18,7 +18,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         /// Shared host instance. StartService replaces it on every start and resume, and the other
         /// lifecycle methods read it without a null check, so it must already be set when they run.
         /// </summary>
-        private static WebServiceHost _crmConnectorServicHost;
+        private static WebServiceHost _crmConnectorServiceHost;
         private IContainer components = null;
 
         /// <summary>
@@ -42,22 +42,22 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         {
             StartService();
             // Only the first endpoint's address is logged, and at least one endpoint has to exist.
-            Log.InfoFormat("Host opened, Endpoint: {0}", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host opened, Endpoint: {0}", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
         }
 
         private static void StartService()
         {
             // A fresh host is built on every call because a WCF host cannot be opened again once
             // it has been closed. This is also why resume goes through StartService.
-            _crmConnectorServicHost = new WebServiceHost(typeof(DynamicsCRMConnectorService));
+            _crmConnectorServiceHost = new WebServiceHost(typeof(DynamicsCRMConnectorService));
             // No base addresses are passed to the constructor, so the endpoints come from the base
             // addresses in configuration.
-            var endpoints = _crmConnectorServicHost.AddDefaultEndpoints();
+            var endpoints = _crmConnectorServiceHost.AddDefaultEndpoints();
             foreach (var endpoint in endpoints)
             {
                 // Behaviors and binding settings must be applied before Open, because changes made
                 // to the description afterwards are not picked up.
-                endpoint.Behaviors.Add(new WcfUnkownUriEndpointBehavior());
+                endpoint.Behaviors.Add(new WcfUnknownUriEndpointBehavior());
                 // Only BasicHttpBinding endpoints are switched to UTF-8; other bindings keep their
                 // own encoding.
                 if (endpoint.Binding is BasicHttpBinding)
@@ -66,7 +66,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
 
             // If Open throws, the exception leaves OnStart and the service does not reach the
             // running state.
-            _crmConnectorServicHost.Open();
+            _crmConnectorServiceHost.Open();
         }
 
         /// <summary>
@@ -74,11 +74,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         /// </summary>
         protected override void OnStop()
         {
-            Log.InfoFormat("Host at endpoint: {0} will be closed.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host at endpoint: {0} will be closed.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
             // Close lets calls already in progress finish, up to the close timeout. The
             // description stays readable afterwards, so the next log line still works.
-            _crmConnectorServicHost.Close();
-            Log.InfoFormat("Host at endpoint: {0} was closed due to service being stopped.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            _crmConnectorServiceHost.Close();
+            Log.InfoFormat("Host at endpoint: {0} was closed due to service being stopped.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
         }
 
         /// <summary>
@@ -86,9 +86,9 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         /// </summary>
         protected override void OnPause()
         {
-            Log.InfoFormat("Host at endpoint: {0} will be stopped.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
-            _crmConnectorServicHost.Close();
-            Log.InfoFormat("Host at endpoint: {0} was closed due to service being paused.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host at endpoint: {0} will be stopped.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
+            _crmConnectorServiceHost.Close();
+            Log.InfoFormat("Host at endpoint: {0} was closed due to service being paused.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
         }
 
         /// <summary>
@@ -96,9 +96,9 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         /// </summary>
         protected override void OnContinue()
         {
-            Log.InfoFormat("Host at endpoint: {0} will be opened.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host at endpoint: {0} will be opened.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
             StartService();
-            Log.InfoFormat("Host at endpoint: {0} was opened due to service being resumed.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host at endpoint: {0} was opened due to service being resumed.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
         }
 
         /// <summary>
@@ -106,9 +106,9 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Host
         /// </summary>
         protected override void OnShutdown()
         {
-            Log.InfoFormat("Host at endpoint: {0} will be closed.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
-            _crmConnectorServicHost.Close();
-            Log.InfoFormat("Host at endpoint: {0} was closed due to service being stopped.", _crmConnectorServicHost.Description.Endpoints[0].ListenUri);
+            Log.InfoFormat("Host at endpoint: {0} will be closed.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
+            _crmConnectorServiceHost.Close();
+            Log.InfoFormat("Host at endpoint: {0} was closed due to service being stopped.", _crmConnectorServiceHost.Description.Endpoints[0].ListenUri);
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         /// Same batching as Run, except the caller supplies the requests already built. Every
         /// object must be an OrganizationRequest, or the cast throws before anything is sent.
         /// </summary>
-        public ExecuteMultipleResponse RunOrganizationRequests(List<object> statusUpdtaeRequests)
+        public ExecuteMultipleResponse RunOrganizationRequests(List<object> statusUpdateRequests)
         {
             try
             {
@@ -280,7 +280,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                         Requests = new OrganizationRequestCollection()
                     };
 
-                    statusUpdtaeRequests.ForEach(o => multipleRequests.Requests.Add((OrganizationRequest)o));
+                    statusUpdateRequests.ForEach(o => multipleRequests.Requests.Add((OrganizationRequest)o));
 
                     return (ExecuteMultipleResponse)RetryRequest<OrganizationServiceProxy, ExecuteMultipleRequest, object>.Execute(RunRequest, _serviceProxy, multipleRequests, null);
                 }
@@ -316,15 +316,15 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 ExecuteMultipleResponse multipleResponses = null;
                 bool isFetchCompleted = false;
 
-                var feteRequests = multipleRequests;
+                var pageRequests = multipleRequests;
                 // Maps each item in the latest response, by position, to its index in the first
                 // response and in the original requests.
                 List<int> requestIndices = new List<int>();
                 while (!isFetchCompleted)
                 {
-                    var response = (ExecuteMultipleResponse)RetryRequest<OrganizationServiceProxy, ExecuteMultipleRequest, object>.Execute(RunRequest, _serviceProxy, feteRequests, null);
+                    var response = (ExecuteMultipleResponse)RetryRequest<OrganizationServiceProxy, ExecuteMultipleRequest, object>.Execute(RunRequest, _serviceProxy, pageRequests, null);
                     page++;
-                    isFetchCompleted = AddResponses(multipleRequests, ref multipleResponses, page, ref feteRequests, ref requestIndices, response);
+                    isFetchCompleted = AddResponses(multipleRequests, ref multipleResponses, page, ref pageRequests, ref requestIndices, response);
                 }
                 return multipleResponses;
             }

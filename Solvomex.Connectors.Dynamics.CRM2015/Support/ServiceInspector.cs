@@ -93,11 +93,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 	{
 		public override Type BehaviorType
 		{
-			get { return typeof(WcfUnkownUriEndpointBehavior); }
+			get { return typeof(WcfUnknownUriEndpointBehavior); }
 		}
 		protected override object CreateBehavior()
 		{
-			return new WcfUnkownUriEndpointBehavior();
+			return new WcfUnknownUriEndpointBehavior();
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
     /// operation is answered by the registered error handler instead of a plain 404. Being a
     /// WebHttpBehavior itself, it keeps WebServiceHost from adding another one.
     /// </summary>
-    public class WcfUnkownUriEndpointBehavior : WebHttpBehavior
+    public class WcfUnknownUriEndpointBehavior : WebHttpBehavior
     {
         public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
