@@ -92,24 +92,24 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 				if (!initialized)
 					throw new Exception(Messages.Instance.NotInitialized);
 			    var metadatas = new Dictionary<string, EntityMetadata>();
-			    // Despite its name, this collects the requested names that are already cached with
-			    // attributes loaded. The test below fetches when none or only some of them are
-			    // cached, so one missing entity causes every requested entity to be fetched again.
-			    var needRefreshEntities = entityNames.Where(
+			    // This collects the requested names that are already cached with attributes loaded.
+			    // The test below fetches when none or only some of them are cached, so one missing
+			    // entity causes every requested entity to be fetched again.
+			    var cachedEntities = entityNames.Where(
 			        item => metadataCache.Any(
 			            m => m.Key.Equals(item) && m.Value.Attributes != null));
 
                 // The Where query is lazy, so each ToList call re-scans the cache. The second scan
                 // inside the lock sees entries stored by another thread that held the lock first.
-                if (needRefreshEntities.ToList().Count == 0 ||
-                    needRefreshEntities.ToList().Count != entityNames.Count)
+                if (cachedEntities.ToList().Count == 0 ||
+                    cachedEntities.ToList().Count != entityNames.Count)
                 {
                     lock (syncRoot)
                     {
                         // The check is repeated under the lock so that a thread that waited on
                         // syncRoot skips the fetch when the entities were already loaded.
-                        if (needRefreshEntities.ToList().Count == 0 ||
-                            needRefreshEntities.ToList().Count != entityNames.Count)
+                        if (cachedEntities.ToList().Count == 0 ||
+                            cachedEntities.ToList().Count != entityNames.Count)
                             using (var _serviceProxy = CRMFacade.Instance.OrganizationServiceProxy)
                             {
                                 _serviceProxy.EnableProxyTypes();
