@@ -129,11 +129,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
 
             // WhoAmI goes through the retry wrapper using the shared proxy from
             // CRMFacade.Instance.
-            return (OrganizationResponse)RetryRequest<OrganizationServiceProxy, OrganizationRequest, object>.Execute(RunWhoAmI, CRMFacade.Instance.OrganizationServiceProxy, request, null);
+            return (OrganizationResponse)RetryRequest<OrganizationServiceProxy, OrganizationRequest, object>.Execute(RunRequest, CRMFacade.Instance.OrganizationServiceProxy, request, null);
 
         }
 
-        public object RunWhoAmI(OrganizationServiceProxy serviceProxy, OrganizationRequest req)
+        public object RunRequest(OrganizationServiceProxy serviceProxy, OrganizationRequest req)
         {
             return serviceProxy.Execute(req);
         }

@@ -310,7 +310,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Service
 
         private OrganizationResponse Send(OrganizationServiceProxy serviceProxy, OrganizationRequest request)
         {
-            return (OrganizationResponse)RetryRequest<OrganizationServiceProxy, OrganizationRequest, object>.Execute(RunWhoAmI, serviceProxy, request, null);
+            return (OrganizationResponse)RetryRequest<OrganizationServiceProxy, OrganizationRequest, object>.Execute(RunRequest, serviceProxy, request, null);
         }
 
         /// <summary>
