@@ -84,8 +84,8 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     // exception before any query is built. A single lookup failure therefore stops
                     // the whole batch.
                     var notFoundMetadataNames = new List<string>();
-                    var entitymetadatas = MetadataEngine.Instance[recordInstances.ToList().ConvertAll(e => e.Name.LocalName)];
-                    entitymetadatas.ToList().Where(m => m.Value == null).ToList().ForEach(m => notFoundMetadataNames.Add(m.Key));
+                    var entitymetadatas = MetadataEngine.Instance[recordInstances.ConvertAll(e => e.Name.LocalName)];
+                    entitymetadatas.Where(m => m.Value == null).ToList().ForEach(m => notFoundMetadataNames.Add(m.Key));
                     if (notFoundMetadataNames.Count > 0)
                         throw new Exception(Messages.Instance.MetadatasNotFoundError + string.Join(",", notFoundMetadataNames.ToArray()));
 
@@ -216,7 +216,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 
 
                         case Operations.SavedQuery:
-                            Queries.ToList().ForEach(q => multipleRequests.Requests.Add(new RetrieveMultipleRequest
+                            Queries.ForEach(q => multipleRequests.Requests.Add(new RetrieveMultipleRequest
                             {
                                 Query = q
                             }));
@@ -445,15 +445,15 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 isFetchCompleted = false;
                 requests.Requests.Add(multipleRequests.Requests[requestIndices[multipleResponses.Responses.IndexOf(response)]]);
                 // The request that was just added is the last one in the collection.
-                var fetchXml = XElement.Load(new XmlTextReader(new StringReader(((Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest)requests.Requests[requests.Requests.Count - 1]).Parameters["FetchXml"].ToString())));
+                var fetchXml = XElement.Load(new XmlTextReader(new StringReader(requests.Requests[requests.Requests.Count - 1].Parameters["FetchXml"].ToString())));
                 SetPageNumber(page, fetchXmlResult, fetchXml);
-                ((Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest)requests.Requests[requests.Requests.Count - 1]).Parameters["FetchXml"] = fetchXml.ToString();
+                requests.Requests[requests.Requests.Count - 1].Parameters["FetchXml"] = fetchXml.ToString();
                 return isFetchCompleted;
 
             }
             catch (Exception exp)
             {
-                var errorMessage = "AddRequest failed with following FetchXml" + Environment.NewLine + Convert.ToString(((Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest)requests.Requests[requests.Requests.Count - 1]).Parameters["FetchXml"]);
+                var errorMessage = "AddRequest failed with following FetchXml" + Environment.NewLine + Convert.ToString(requests.Requests[requests.Requests.Count - 1].Parameters["FetchXml"]);
                 LogBase.Log.Error(errorMessage, exp);
                 throw;
             }
