@@ -171,7 +171,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 // otherwise than the cached logical name is fetched under its own spelling.
                 entityNames.GroupJoin(metadataCache, (item => item), (cachedItem => cachedItem.Key),
                         ((item, parts) => new {item, parts}))
-                        .SelectMany(a => a.parts.ToList(), (a, part) => part)
+                        .SelectMany(a => a.parts, (a, part) => part)
                         .ToList()
                         .ForEach(r => metadatas[r.Key] = r.Value);
                 return metadatas;
@@ -205,10 +205,9 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     foreach (var entityMetadata in response.EntityMetadata)
                     {
                         // caching this value so that we don't have to repeatedly fetch entities in the engine
-                        var entityName = entityMetadata.LogicalName;
                         // Every entity returned replaces its cache entry. This call therefore also
                         // acts as a full refresh of the cache.
-                        metadataCache[entityName] = entityMetadata;
+                        metadataCache[entityMetadata.LogicalName] = entityMetadata;
 
                         WriteXml(filters, metadataWriter, entityMetadata);
                     }
@@ -221,14 +220,13 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 // The XML is first written as text and then parsed back into an XDocument so that
                 // callers receive an XElement tree. Unlike the single-entity overload, this output
                 // is not sorted.
-                XDocument document = XDocument.Load(new StringReader(sb.ToString()));
-                return document.Root;
+                return XDocument.Load(new StringReader(sb.ToString())).Root;
             }
         }
 
 	    public XElement GetMetadata(EntityFilters filters, string entityName, bool refreshFlag)
 	    {
-	        EntityMetadata entityMetadata = new EntityMetadata();
+	        EntityMetadata entityMetadata;
             // When refreshFlag is set, the server is always called, even when the entity is
             // already cached. Otherwise the cached copy is used and fetched only if it is missing.
             if (refreshFlag)
@@ -245,8 +243,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 metadataWriter.Close();
             }
             // SortXMLString leaves the document as it is when the filters leave out attributes.
-            XDocument document = XDocument.Load(new StringReader(SortXMLString(sb.ToString())));
-            return document.Root;
+            return XDocument.Load(new StringReader(SortXMLString(sb.ToString()))).Root;
         }
 
         /// <summary>
@@ -308,7 +305,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
             // equals the cached logical name are returned.
             entityNames.GroupJoin(metadataCache, (item => item.Name.LocalName),
                     (cachedItem => cachedItem.Key), ((item, parts) => new {item, parts}))
-                    .SelectMany(a => a.parts.ToList(), (a, part) => part)
+                    .SelectMany(a => a.parts, (a, part) => part)
                     .ToList()
                     .ForEach(r => metadatas[r.Key] = r.Value);
             return metadatas;
@@ -337,8 +334,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     foreach (var entityMetadata in response.EntityMetadata)
                     {
                         // caching this value so that we don't have to repeatedly fetch entities in the engine
-                        var entityName = entityMetadata.LogicalName;
-                        metadataCache[entityName] = entityMetadata;
+                        metadataCache[entityMetadata.LogicalName] = entityMetadata;
 
                         WriteXml(filters, metadataWriter, entityMetadata);
                     }
@@ -348,8 +344,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     metadataWriter.Close();
 
                 }
-                XDocument document = XDocument.Load(new StringReader(sb.ToString()));
-                return document.Root;
+                return XDocument.Load(new StringReader(sb.ToString())).Root;
             }
         }
 
@@ -370,8 +365,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     (EntityMetadata[])response.Responses[0].Response["EntityMetadata"])
                 {
                     // caching this value so that we don't have to repeatedly fetch entities in the engine
-                    var entityName = entityMetadata.LogicalName;
-                    metadataCache[entityName] = entityMetadata;
+                    metadataCache[entityMetadata.LogicalName] = entityMetadata;
                     WriteXml(filters, metadataWriter, entityMetadata);
                 }
                 metadataWriter.WriteEndElement();
@@ -380,8 +374,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 metadataWriter.Close();
 
             }
-            var document = XDocument.Load(new StringReader(sb.ToString()));
-            return document.Root;
+            return XDocument.Load(new StringReader(sb.ToString())).Root;
         }
 
         public IDictionary<string, XElement> GetMetadataViaBulkAPI(EntityFilters filters, List<XElement> entityNames, bool refreshFlag)
@@ -432,8 +425,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                     try
                     {
                         // caching this value so that we don't have to repeatedly fetch entities in the engine
-                        var entityName = entityMetadata.LogicalName;
-                        metadataCache[entityName] = entityMetadata;
+                        metadataCache[entityMetadata.LogicalName] = entityMetadata;
                         WriteXml(filters, metadataWriter, entityMetadata);
                     }
                     catch (Exception)
@@ -447,8 +439,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 metadataWriter.Close();
 
             }
-            var document = XDocument.Load(new StringReader(sb.ToString()));
-            return document.Root;
+            return XDocument.Load(new StringReader(sb.ToString())).Root;
         }
 
         /// <summary>
@@ -492,18 +483,18 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 		    // An empty or missing user-language label falls back to the logical name, so
 		    // DisplayName is always written.
 		    if(currentAttribute.DisplayName.UserLocalizedLabel != null && !string.IsNullOrEmpty(currentAttribute.DisplayName.UserLocalizedLabel.Label))
-			    metadataWriter.WriteElementString("DisplayName", currentAttribute.DisplayName.UserLocalizedLabel.Label.ToString(CultureInfo.InvariantCulture));
+			    metadataWriter.WriteElementString("DisplayName", currentAttribute.DisplayName.UserLocalizedLabel.Label);
 		    else
 			    metadataWriter.WriteElementString("DisplayName", currentAttribute.LogicalName);
 
 		    if (currentAttribute.SchemaName != null)
-			    metadataWriter.WriteElementString("SchemaName", currentAttribute.SchemaName.ToString(CultureInfo.InvariantCulture));
+			    metadataWriter.WriteElementString("SchemaName", currentAttribute.SchemaName);
 
 		    if (complete)
 		    {
 			    if (currentAttribute.DeprecatedVersion != null)
 			    {
-				    metadataWriter.WriteElementString("DeprecatedVersion", currentAttribute.DeprecatedVersion.ToString(CultureInfo.InvariantCulture));
+				    metadataWriter.WriteElementString("DeprecatedVersion", currentAttribute.DeprecatedVersion);
 			    }
 			    metadataWriter.WriteElementString("IsCustomAttribute", currentAttribute.IsCustomAttribute.Value.ToString(CultureInfo.InvariantCulture));
 			    metadataWriter.WriteElementString("IsCustomizable", currentAttribute.IsCustomizable.Value.ToString(CultureInfo.InvariantCulture));
@@ -538,8 +529,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 		    // without one.
 		    if (currentAttribute is EnumAttributeMetadata)
 		    {
-			    EnumAttributeMetadata eam = currentAttribute as EnumAttributeMetadata;
-			    WriteOptions(metadataWriter, eam);
+			    WriteOptions(metadataWriter, currentAttribute as EnumAttributeMetadata);
 			}
 		}
 
@@ -570,13 +560,11 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
 						    {
 						        if (attribute.LogicalName.Equals("record1id"))
 						        {
-						            var attributeNameToInject = "record1name";
-						            InjectConnectionAttribute(metadataWriter, currentEntity, attributeNameToInject);
+						            InjectConnectionAttribute(metadataWriter, currentEntity, "record1name");
 						        }
 						        else if (attribute.LogicalName.Equals("record2id"))
 						        {
-						            var attributeNameToInject = "record2name";
-						            InjectConnectionAttribute(metadataWriter, currentEntity, attributeNameToInject);
+						            InjectConnectionAttribute(metadataWriter, currentEntity, "record2name");
 						        }
 						    }
                         }
@@ -854,8 +842,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 metadataWriter.Close();
             }
 
-            XDocument document = XDocument.Load(new StringReader(SortXMLString(sb.ToString())));
-            return document.Root;
+            return XDocument.Load(new StringReader(SortXMLString(sb.ToString()))).Root;
         }
 
 	    private string SortXMLString(string xmlString)
