@@ -343,7 +343,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         /// original settings. The batch is complete only when no response in it reports
         /// morerecords="1".
         /// </summary>
-        private bool AddResponses(ExecuteMultipleRequest multipleRequests, ref ExecuteMultipleResponse staticmultipleResponses, int page, ref ExecuteMultipleRequest requests, ref List<int> requestIndices, ExecuteMultipleResponse multipleResponses)
+        private bool AddResponses(ExecuteMultipleRequest multipleRequests, ref ExecuteMultipleResponse storedResponses, int page, ref ExecuteMultipleRequest requests, ref List<int> requestIndices, ExecuteMultipleResponse multipleResponses)
         {
             requests = new ExecuteMultipleRequest();
             requests.Requests = new OrganizationRequestCollection();
@@ -352,7 +352,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
             foreach (var response in multipleResponses.Responses)
             {
 
-                XDocument fetchXmlResult = AddResponse(ref staticmultipleResponses, ref requestIndices, multipleResponses, response);
+                XDocument fetchXmlResult = AddResponse(ref storedResponses, ref requestIndices, multipleResponses, response);
                 // Faulted items give a null result and are treated as finished, just like fetches
                 // with no more records; AddResponse has kept their fault.
                 if (fetchXmlResult != null && fetchXmlResult.Root.Attribute("morerecords").Value == "1")
@@ -361,7 +361,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 }
                 else
                 {
-                    staticmultipleResponses = RemoveRequest(staticmultipleResponses, requestIndices, multipleResponses, response);
+                    storedResponses = RemoveRequest(storedResponses, requestIndices, multipleResponses, response);
                 }
             }
             // Removes the positions of finished fetches. The remaining indices then line up, in
@@ -376,7 +376,7 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         /// RequestIndex. On later pages the new records are appended under the stored
         /// FetchXmlResult root. The result is stored back as a string.
         /// </summary>
-        private XDocument AddResponse(ref ExecuteMultipleResponse staticmultipleResponses, ref List<int> requestIndices, ExecuteMultipleResponse multipleResponses, ExecuteMultipleResponseItem response)
+        private XDocument AddResponse(ref ExecuteMultipleResponse storedResponses, ref List<int> requestIndices, ExecuteMultipleResponse multipleResponses, ExecuteMultipleResponseItem response)
         {
             try
             {
@@ -385,24 +385,24 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
                 {
                     fetchXmlResult = XDocument.Load(new XmlTextReader(new StringReader(response.Response.Results["FetchXmlResult"].ToString())));
                 }
-                if (staticmultipleResponses == null)
+                if (storedResponses == null)
                 {
-                    staticmultipleResponses = multipleResponses;
-                    requestIndices = staticmultipleResponses.Responses.Select(r => r.RequestIndex).ToList();
+                    storedResponses = multipleResponses;
+                    requestIndices = storedResponses.Responses.Select(r => r.RequestIndex).ToList();
                 }
-                else if (fetchXmlResult != null && staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]] != response)
+                else if (fetchXmlResult != null && storedResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]] != response)
                 {
                     // Reparses the accumulated result each time. With three pages, the second
                     // page's records are appended, then the third's, to the same stored string.
-                    XDocument prevPageFetchXml = XDocument.Load(new StringReader(staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"].ToString()));
+                    XDocument prevPageFetchXml = XDocument.Load(new StringReader(storedResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"].ToString()));
                     prevPageFetchXml.Root.Add(fetchXmlResult.Root.Elements());
-                    staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"] = prevPageFetchXml.ToString();
+                    storedResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Response.Results["FetchXmlResult"] = prevPageFetchXml.ToString();
                 }
                 else if (response.Fault != null)
                 {
                     // A later page that faults gives its fault to the stored item, so the earlier
                     // pages are not shown as the whole result.
-                    staticmultipleResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Fault = response.Fault;
+                    storedResponses.Responses[requestIndices[multipleResponses.Responses.IndexOf(response)]].Fault = response.Fault;
                 }
 
                 return fetchXmlResult;
@@ -422,15 +422,15 @@ namespace Solvomex.Connectors.Dynamics.CRM2015.Support
         /// The entry is marked -1 rather than removed. Removing it during the loop would shift the
         /// positions still needed for the other items in this response.
         /// </summary>
-        private ExecuteMultipleResponse RemoveRequest(ExecuteMultipleResponse staticmultipleResponses, List<int> requestIndices, ExecuteMultipleResponse multipleResponses, ExecuteMultipleResponseItem response)
+        private ExecuteMultipleResponse RemoveRequest(ExecuteMultipleResponse storedResponses, List<int> requestIndices, ExecuteMultipleResponse multipleResponses, ExecuteMultipleResponseItem response)
         {
-            staticmultipleResponses = staticmultipleResponses == null ? multipleResponses : staticmultipleResponses;
+            storedResponses = storedResponses == null ? multipleResponses : storedResponses;
             if (requestIndices != null)
             {
                 requestIndices[multipleResponses.Responses.IndexOf(response)] = -1;
             }
             // Instead of removing the response, its index is made negative
-            return staticmultipleResponses;
+            return storedResponses;
         }
 
         /// <summary>
